@@ -190,17 +190,7 @@ public partial class MainWindow : Window
         // The question and a save are asynchronous, so this close is cancelled and repeated once
         // they are done.
         e.Cancel = true;
-        if (_isDirty)
-        {
-            MessageBoxResult answer = MessageBox.Show(
-                this,
-                $"Save the changes to \"{_document.Title}\"?",
-                "MayoPrompt",
-                MessageBoxButton.YesNoCancel,
-                MessageBoxImage.Question);
-            if (answer == MessageBoxResult.Cancel) return;
-            if (answer == MessageBoxResult.Yes && !await SaveAsync(saveAs: false)) return;
-        }
+        if (!await ConfirmDiscardAsync()) return;
 
         _autosaveTimer.Stop();
         if (_isDirty)

@@ -320,7 +320,7 @@ public static class SelfTestRunner
                 RtfTextConverter.ToPlainText(@"{\rtf1\ansi\nesttableprops A\nestcell B\nestrow C\|D\:E}") == "A\tB\nC|D:E");
 
             Check("RTF printable, whitespace, hyphen, digit, and replacement symbols match WPF text", failures, checks, () =>
-                RtfTextConverter.ToPlainText(@"{\rtf1\ansi\fcharset0\'41\'5a\~\_ \  \zwbo \zwnbo \tab\- \| \: \\ \{ \} \#\! \`\'21\'7f \bin4xyzB}") ==
+                RtfTextConverter.ToPlainText(@"{\rtf1\ansi\fcharset0 A\~B\_C\-D\!E\#F\[G\]H\`I\ J\tab K\0L\9M\?N\'3fO\'7fP\ΩQ\→R\😀S}") ==
                     "A\u00A0B‑CD!E#F[G]H`I J\tK0L9M?N?O\u007FP?Q?R??S");
 
             Check("RTF star marks destinations only before control words", failures, checks, () =>
