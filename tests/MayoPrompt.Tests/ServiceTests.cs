@@ -46,6 +46,21 @@ public sealed class ServiceTests : IDisposable
     }
 
     [Fact]
+    public void UnsavedWorkComesBackFromTheAutosave()
+    {
+        var service = new SettingsService(_folder);
+        service.SaveAutosave(new PromptDocumentData { Title = "Draft", Rtf = @"{\rtf1\ansi Unsaved {\i line}.}" });
+
+        PromptDocumentData? restored = service.LoadAutosave();
+
+        Assert.NotNull(restored);
+        Assert.Equal("Draft", restored.Title);
+        Assert.Equal("Unsaved line.", restored.PlainText);
+        Assert.True(service.ClearAutosave());
+        Assert.Null(service.LoadAutosave());
+    }
+
+    [Fact]
     public void CrashLoggerWritesEntriesAndReportsFoldersItCannotCreate()
     {
         string logs = Path.Combine(_folder, "Logs");
