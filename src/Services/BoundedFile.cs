@@ -19,13 +19,13 @@ public static class BoundedFile
         using var buffer = new MemoryStream();
         byte[] chunk = new byte[81920];
         int read;
-        while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
+        while ((read = stream.Read(chunk, 0, (int)Math.Min(chunk.Length, maximumBytes + 1 - buffer.Length))) > 0)
         {
-            if (buffer.Length + read > maximumBytes)
+            buffer.Write(chunk, 0, read);
+            if (buffer.Length > maximumBytes)
             {
                 throw new InvalidDataException($"The file is larger than {maximumBytes} bytes.");
             }
-            buffer.Write(chunk, 0, read);
         }
         return buffer.ToArray();
     }
