@@ -46,6 +46,21 @@ public sealed class ServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task MayoScriptsFromANewerVersionAreRefusedAndUntitledOnesTakeTheFileName()
+    {
+        var service = new DocumentService();
+        string newer = Path.Combine(_folder, "newer.mayo");
+        File.WriteAllText(newer, "{\"FormatVersion\":2,\"PlainText\":\"later\"}");
+        await Assert.ThrowsAsync<InvalidDataException>(() => service.LoadAsync(newer));
+
+        string untitled = Path.Combine(_folder, "Opening remarks.mayo");
+        File.WriteAllText(untitled, "{\"FormatVersion\":1,\"PlainText\":\"Hello\"}");
+        PromptDocumentData loaded = await service.LoadAsync(untitled);
+        Assert.Equal("Opening remarks", loaded.Title);
+        Assert.Equal("Hello", loaded.PlainText);
+    }
+
+    [Fact]
     public void UnsavedWorkComesBackFromTheAutosave()
     {
         var service = new SettingsService(_folder);
