@@ -35,7 +35,8 @@ public sealed class DocumentService
             ".rtf" => Encoding.Latin1.GetBytes(document.Rtf.Length > 0 ? document.Rtf : RtfTextConverter.FromPlainText(document.PlainText)),
             _ => Encoding.UTF8.GetBytes(document.PlainText),
         };
-        await WriteReplacingAsync(path, bytes);
+        // SettingsService's atomic write means a failed save never leaves a partial script.
+        await Task.Run(() => SettingsService.AtomicWrite(Path.GetFullPath(path), bytes));
     }
 
     public async Task<PromptDocumentData> LoadAsync(string path)
@@ -159,23 +160,5 @@ public sealed class DocumentService
     private static bool IsSupportedExtension(string extension)
     {
         return extension.ToLowerInvariant() is ".mayo" or ".rtf" or ".txt";
-    }
-
-    private static async Task WriteReplacingAsync(string path, byte[] bytes)
-    {
-        string fullPath = Path.GetFullPath(path);
-        string directory = Path.GetDirectoryName(fullPath) ?? throw new IOException("A destination directory is required.");
-        // Writing beside the target and moving it in means a failed save never leaves a partial script.
-        string temporaryPath = Path.Combine(directory, $".{Path.GetFileName(fullPath)}.{Guid.NewGuid():N}.tmp");
-        try
-        {
-            await File.WriteAllBytesAsync(temporaryPath, bytes);
-            File.Move(temporaryPath, fullPath, overwrite: true);
-        }
-        finally
-        {
-            try { if (File.Exists(temporaryPath)) File.Delete(temporaryPath); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* best effort cleanup */ }
-        }
     }
 }

@@ -95,7 +95,7 @@ public sealed class SettingsService
         }
         settings.Normalize();
         string json = JsonSerializer.Serialize(settings, _jsonOptions);
-        AtomicWrite(SettingsPath, json);
+        AtomicWrite(SettingsPath, Encoding.UTF8.GetBytes(json));
     }
 
     public PromptDocumentData? LoadAutosave()
@@ -178,7 +178,7 @@ public sealed class SettingsService
         {
             throw new IOException("The recovery document exceeds MayoPrompt's 64 MB safety limit.");
         }
-        AtomicWrite(AutosavePath, json);
+        AtomicWrite(AutosavePath, Encoding.UTF8.GetBytes(json));
         // A successful write replaces the protected file, so there is nothing left to protect.
         _protectActiveAutosave = false;
     }
@@ -231,7 +231,7 @@ public sealed class SettingsService
         return string.Equals(Path.GetFullPath(path), Path.GetFullPath(AutosavePath), StringComparison.OrdinalIgnoreCase);
     }
 
-    private static void AtomicWrite(string destinationPath, string content)
+    internal static void AtomicWrite(string destinationPath, byte[] content)
     {
         string? directory = Path.GetDirectoryName(destinationPath);
         if (directory is null) throw new InvalidOperationException("A destination directory is required.");
@@ -242,7 +242,7 @@ public sealed class SettingsService
         string temporaryPath = Path.Combine(directory, $".{Path.GetFileName(destinationPath)}.{Guid.NewGuid():N}.tmp");
         try
         {
-            File.WriteAllText(temporaryPath, content);
+            File.WriteAllBytes(temporaryPath, content);
             // Replacing by move means readers see either the old file or the whole new file, never
             // a partial write.
             File.Move(temporaryPath, destinationPath, overwrite: true);
