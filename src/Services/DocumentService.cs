@@ -60,9 +60,9 @@ public sealed class DocumentService
         if (document.Rtf.Length == 0) return;
 
         // The RTF is what the editor shows, so its text is authoritative over the cached copy.
-        string text = RtfTextConverter.ToPlainText(document.Rtf);
+        string text = RtfTextConverter.ToPlainText(document.Rtf, out bool containsUnsupportedContent);
         bool isRtf = document.Rtf.AsSpan().TrimStart().StartsWith(@"{\rtf", StringComparison.Ordinal);
-        if (!isRtf || RtfTextConverter.ContainsUnsupportedEmbeddedContent(document.Rtf))
+        if (!isRtf || containsUnsupportedContent)
         {
             // Objects, pictures, fields and external references must never reach the editor, and
             // text that is not RTF could not be loaded as RTF; only the visible text is kept.

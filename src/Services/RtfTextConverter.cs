@@ -54,8 +54,18 @@ public static class RtfTextConverter
 
     public static string ToPlainText(string rtf)
     {
+        return ToPlainText(rtf, out _);
+    }
+
+    /// <summary>
+    /// Reads the text and notes unsupported embedded content in the same pass, so a document is
+    /// not parsed twice when it is normalized.
+    /// </summary>
+    internal static string ToPlainText(string rtf, out bool containsUnsupportedEmbeddedContent)
+    {
         var reader = new Reader(rtf, detectOnly: false);
         reader.Run();
+        containsUnsupportedEmbeddedContent = reader.FoundUnsupported;
         return reader.Text;
     }
 
@@ -254,11 +264,14 @@ public static class RtfTextConverter
             if (negative) parameter = -parameter;
             if (_position < _rtf.Length && _rtf[_position] == ' ') _position++;
 
-            if (_detectOnly && IsUnsupported(word))
+            if (IsUnsupported(word))
             {
                 FoundUnsupported = true;
-                _ended = true;
-                return;
+                if (_detectOnly)
+                {
+                    _ended = true;
+                    return;
+                }
             }
 
             bool star = _star;
