@@ -278,7 +278,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Takes the editor's content into the current document before it is saved or prompted.
+    /// Takes the editor's content into the current document before it is saved or autosaved. Only
+    /// the Rtf is taken: both services' NormalizeForEditor sets PlainText from it.
     /// </summary>
     private PromptDocumentData CaptureDocument()
     {
@@ -286,7 +287,6 @@ public partial class MainWindow : Window
         using var stream = new MemoryStream();
         range.Save(stream, DataFormats.Rtf);
         _document.Rtf = Encoding.Latin1.GetString(stream.ToArray());
-        _document.PlainText = EditorText();
         _document.ModifiedUtc = DateTimeOffset.UtcNow;
         return _document;
     }
