@@ -263,6 +263,9 @@ public sealed class SettingsService
             // quarantine within the same second fails and leaves the file in place.
             string quarantine = path + ".corrupt-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss");
             File.Move(path, quarantine, overwrite: false);
+            // The move keeps the old write time, which would let the age rule prune this copy at once.
+            try { File.SetLastWriteTimeUtc(quarantine, DateTime.UtcNow); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* best effort only */ }
             PruneRecoveryCopies(path);
         }
         catch { /* best effort only */ }

@@ -73,6 +73,12 @@ public sealed class ServiceTests : IDisposable
         Assert.Equal("Unsaved line.", restored.PlainText);
         Assert.True(service.ClearAutosave());
         Assert.Null(service.LoadAutosave());
+
+        // A corrupt autosave last written long ago is still kept aside, not pruned at once.
+        File.WriteAllText(service.AutosavePath, "{ not json");
+        File.SetLastWriteTimeUtc(service.AutosavePath, DateTime.UtcNow.AddDays(-8));
+        Assert.Null(service.LoadAutosave());
+        Assert.Single(Directory.GetFiles(_folder, "autosave.mayo.corrupt-*"));
     }
 
     [Fact]
