@@ -118,12 +118,12 @@ public partial class App : Application
         // ValidateQaProfileDirectory guarantees the name is the prefix plus a 32-digit "N" GUID,
         // so this slice always succeeds. Each profile then gets its own mutex and can run beside
         // the production copy.
-        string expectedProcessId = profileName[QaProfilePrefix.Length..];
+        string profileId = profileName[QaProfilePrefix.Length..];
         string? explicitScript = arguments.Count == 3 ? arguments[2] : null;
         return (
             profileDirectory,
             explicitScript,
-            @"Local\ZaldeRo.MayoPrompt.QA." + expectedProcessId);
+            @"Local\ZaldeRo.MayoPrompt.QA." + profileId);
     }
 
     private static string ValidateQaProfileDirectory(string candidate)
@@ -159,12 +159,12 @@ public partial class App : Application
         string? parent = Path.GetDirectoryName(selected);
         string name = Path.GetFileName(selected);
         // A name without the prefix becomes an empty string, which the GUID parse below rejects.
-        string expectedProcessId = name.StartsWith(QaProfilePrefix, StringComparison.Ordinal)
+        string profileId = name.StartsWith(QaProfilePrefix, StringComparison.Ordinal)
             ? name[QaProfilePrefix.Length..]
             : string.Empty;
         // The parent must equal the temp root exactly, so nested paths and other folders fail.
         if (!string.Equals(parent, temporaryRoot, StringComparison.OrdinalIgnoreCase) ||
-            !Guid.TryParseExact(expectedProcessId, "N", out _))
+            !Guid.TryParseExact(profileId, "N", out _))
         {
             throw new ArgumentException(
                 "The private QA profile must be a direct child of the Windows temporary directory named MayoPrompt-QA-<GUID>.");
