@@ -1,7 +1,4 @@
 using System;
-using Microsoft.Win32;
-using WinFormsApplication = System.Windows.Forms.Application;
-using Forms = System.Windows.Forms;
 namespace MayoPrompt
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using System.Text.Json;
 using MayoPrompt.Models;
 
@@ -113,8 +112,8 @@ public static class SelfTestRunner
 
             Check("punctuation and paragraphs add ordered breathing pauses", failures, checks, () =>
             {
-                var comma = Enumerable.Single(BeatTimingService.Tokenize("apple,"));
-                var sentence = Enumerable.Single(BeatTimingService.Tokenize("grape."));
+                var comma = BeatTimingService.Tokenize("apple,").Single();
+                var sentence = BeatTimingService.Tokenize("grape.").Single();
                 var paragraphPrefix = BeatTimingService.Tokenize("grape.\r\n\r\nNext")[0];
                 return comma.PauseBeats > 0 && sentence.PauseBeats > comma.PauseBeats &&
                        paragraphPrefix.PauseBeats > sentence.PauseBeats;
@@ -163,9 +162,9 @@ public static class SelfTestRunner
 
             Check("beat duration follows syllable count and safe BPM limits", failures, checks, () =>
             {
-                var grape = Enumerable.Single(BeatTimingService.Tokenize("grape"));
-                var apple = Enumerable.Single(BeatTimingService.Tokenize("apple"));
-                var hippo = Enumerable.Single(BeatTimingService.Tokenize("hippopotamus"));
+                var grape = BeatTimingService.Tokenize("grape").Single();
+                var apple = BeatTimingService.Tokenize("apple").Single();
+                var hippo = BeatTimingService.Tokenize("hippopotamus").Single();
                 return BeatTimingService.GetDuration(grape, 300).TotalMilliseconds == 200 &&
                        BeatTimingService.GetDuration(apple, 300).TotalMilliseconds == 400 &&
                        BeatTimingService.GetDuration(hippo, 300).TotalMilliseconds == 1000 &&
