@@ -15,7 +15,7 @@ namespace MayoPrompt.Services;
 public sealed class DocumentService
 {
     private const long MaximumDocumentBytes = 64L * 1024L * 1024L;
-    private const long MaximumEditorCharacters = 2_000_000L;
+    internal const long MaximumEditorCharacters = 2_000_000L;
     private static readonly UTF8Encoding _strictUtf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
     private readonly JsonSerializerOptions _jsonOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
 

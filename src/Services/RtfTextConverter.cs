@@ -13,7 +13,7 @@ public static class RtfTextConverter
 {
     // Text past the 2,000,000-character editing limit is rejected anyway, so reading stops there;
     // the margin keeps a stopped text over the limit even without a final paragraph break.
-    private const long StopAfterEditorCharacters = 2_000_000L + 2L;
+    private const long StopAfterEditorCharacters = DocumentService.MaximumEditorCharacters + 2L;
     private const char ParagraphMark = '\0';
 
     private static readonly Dictionary<string, char>.AlternateLookup<ReadOnlySpan<char>> _wordCharacters = new Dictionary<string, char>

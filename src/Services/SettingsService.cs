@@ -123,7 +123,7 @@ public sealed class SettingsService
                 DocumentService.NormalizeForEditor(document);
                 // The limit applies after normalization so it matches what the editor would hold;
                 // going over it is treated as corruption and the file is quarantined.
-                if (DocumentService.CountEditorNormalizedCharacters(document.PlainText) > 2_000_000L)
+                if (DocumentService.CountEditorNormalizedCharacters(document.PlainText) > DocumentService.MaximumEditorCharacters)
                 {
                     throw new InvalidDataException("The autosave exceeds MayoPrompt's editing limit.");
                 }
@@ -159,7 +159,7 @@ public sealed class SettingsService
 
         DocumentService.NormalizeForEditor(document);
         document.ModifiedUtc = DateTimeOffset.UtcNow;
-        if (DocumentService.CountEditorNormalizedCharacters(document.PlainText) > 2_000_000L)
+        if (DocumentService.CountEditorNormalizedCharacters(document.PlainText) > DocumentService.MaximumEditorCharacters)
         {
             throw new IOException("The recovery document exceeds MayoPrompt's editing limit.");
         }
