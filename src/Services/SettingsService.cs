@@ -305,7 +305,7 @@ public sealed class SettingsService
                 .ToArray();
             // The copy just made sorts first so the keep-three rule never deletes it, even if
             // clock skew gives older copies later timestamps.
-            FileInfo[] retainedConcurrentPreservationCopies = copies
+            FileInfo[] newerFormatCopies = copies
                 .Where(file => file.Name.StartsWith(fileName + ".newer-", StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(file => string.Equals(file.FullName, protectedFullPath, StringComparison.OrdinalIgnoreCase))
                 .ThenByDescending(static file => file.LastWriteTimeUtc)
@@ -313,7 +313,7 @@ public sealed class SettingsService
             DateTime cutoff = DateTime.UtcNow.AddDays(-7);
             // Newer-format copies are pruned by count only, never by age, because they hold state
             // this version cannot read.
-            foreach (FileInfo file in retainedConcurrentPreservationCopies.Skip(3))
+            foreach (FileInfo file in newerFormatCopies.Skip(3))
             {
                 file.Delete();
             }
@@ -321,7 +321,7 @@ public sealed class SettingsService
             // Other copies (corrupt ones) keep at most the three newest, and any of those older
             // than seven days also go.
             foreach (FileInfo file in copies
-                .Except(retainedConcurrentPreservationCopies)
+                .Except(newerFormatCopies)
                 .OrderByDescending(static file => file.LastWriteTimeUtc)
                 .Where((file, index) => index >= 3 || file.LastWriteTimeUtc < cutoff))
             {
